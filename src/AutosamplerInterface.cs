@@ -248,11 +248,11 @@ namespace AutosamplerControl
         {
             _interface.WriteProperty("F1", position);
 
-            // Skip(1) drops the first merged value, normally the replayed last position, so the
-            // wait does not end on the position from before the move. It finishes on the first
-            // value below 20000 that is not -2.
+            // Values below 20000 are dropped until the device reports the move, so the wait does
+            // not end on the replayed last position, nor on the answer to a query sent before the
+            // write. It finishes on the first value below 20000 that is not -2.
             await Observable.Merge(NeedlePosition, _interface.GetPoller<double>("F1", 50L))
-                            .Skip(1)
+                            .SkipWhile(needlePosition => needlePosition < 20000.0)
                             .TakeUntil(needlePosition => needlePosition < 20000.0 && Math.Abs(needlePosition + 2) > 0.01);
         }
 
@@ -306,7 +306,7 @@ namespace AutosamplerControl
             _interface.WriteProperty("G1", position);
 
             await Observable.Merge(ValvePosition, _interface.GetPoller<int>("G1", 50L))
-                            .Skip(1)
+                            .SkipWhile(valvePosition => valvePosition < 20000)
                             .TakeUntil(valvePosition => valvePosition < 20000 && valvePosition != -2);
         }
 
@@ -329,7 +329,7 @@ namespace AutosamplerControl
             _interface.WriteProperty("H1", position);
 
             await Observable.Merge(SyringePosition, _interface.GetPoller<int>("H1", 50L))
-                            .Skip(1)
+                            .SkipWhile(syringePosition => syringePosition < 20000)
                             .TakeUntil(syringePosition => syringePosition < 20000 && syringePosition != -2);
         }
 
@@ -338,7 +338,7 @@ namespace AutosamplerControl
             _interface.WriteProperty("E1", vial);
 
             await Observable.Merge(VialPosition, _interface.GetPoller<int>("E1", 50L))
-                            .Skip(1)
+                            .SkipWhile(vialPosition => vialPosition < 10000)
                             .TakeUntil(vialPosition => vialPosition < 10000 && vialPosition != -2);
 
             // Moving to vial 0 also sends the tray to 270 and waits until the tray reports a value

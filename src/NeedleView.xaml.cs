@@ -107,6 +107,8 @@ namespace AutosamplerControl
   /// </summary>
   public class NeedleViewModel : ViewModelBase
   {
+    private double gotoPosition;
+
     /// <summary>
     /// Initializes a new instance of the <see cref="NeedleViewModel"/> class.
     /// </summary>
@@ -165,8 +167,11 @@ namespace AutosamplerControl
     /// <summary>
     /// Gets or sets the current goto location.
     /// </summary>
-    [Reactive]
-    public double GotoPosition { get; set; }
+    public double GotoPosition
+    {
+      get => this.gotoPosition;
+      set => this.RaiseAndSetIfChanged(ref this.gotoPosition, value);
+    }
 
     /// <summary>
     /// Gets the goto command.

@@ -54,13 +54,13 @@ namespace AutosamplerControl
                 ViewModel.SetTypeCommand.CanExecute.Subscribe(canChangeType => TypeBox.IsEnabled = canChangeType)
                     .DisposeWith(disposer);
 
-                DrainRateUpDown.BindSlider(DrainRateSlider)
+                DrainRateUpDown.BindSlider(DrainRateSlider, true)
                     .DisposeWith(disposer);
 
-                FillRateUpDown.BindSlider(FillRateSlider)
+                FillRateUpDown.BindSlider(FillRateSlider, true)
                     .DisposeWith(disposer);
 
-                PositionUpDown.BindSlider(PositionSlider)
+                PositionUpDown.BindSlider(PositionSlider, true)
                     .DisposeWith(disposer);
 
                 // Device-reported positions overwrite both controls, which can replace a value the

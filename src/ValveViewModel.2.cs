@@ -8,29 +8,13 @@ using System;
 
 namespace AutosamplerControl
 {
-    public class ValveViewModel : ViewModelBase
+    public partial class ValveViewModel : ViewModelBase
     {
-        int gotoPosition;
         ObservableAsPropertyHelper<int> typeHelper;
         ObservableAsPropertyHelper<int> maxPositionHelper;
         ObservableAsPropertyHelper<int> positionHelper;
         [ObservableAsProperty]
-        public int Type =>
-            typeHelper?.Value ?? 0;
-
-        [ObservableAsProperty]
-        public int MaxPosition =>
-            maxPositionHelper?.Value ?? 0;
-
-        [ObservableAsProperty]
-        public int Position =>
-            positionHelper?.Value ?? 0;
-
-        [Reactive]
-        public int GotoPosition { get { return gotoPosition; } set { this.RaiseAndSetIfChanged(ref gotoPosition, value); } }
-
-        public ReactiveCommand<int, Unit> SetTypeCommand { get; }
-        public ReactiveCommand<Unit, Unit> GoCommand { get; }
+        public int Position { get; }
 
         public ValveViewModel()
         {
