@@ -117,7 +117,7 @@ namespace AutosamplerControl
       // Negative readings are dropped, so Position keeps its last non-negative value.
       Interface.NeedlePosition
         .Where(needlePosition => needlePosition >= 0)
-        .ToPropertyEx(this, x => x.Position);
+        .ToPropertyEx(this, x => x.Position, scheduler: RxApp.MainThreadScheduler);
 
       this.ManualMinimum = Interface.NeedleOffset;
 
@@ -132,7 +132,7 @@ namespace AutosamplerControl
         },
         this.WhenAnyValue(x => x.GotoPosition, x => x.Position)
           .CombineLatest(
-            this.ManualMinimum.Task.ToObservable(),
+            this.ManualMinimum.Task.ToObservable().ObserveOn(RxApp.MainThreadScheduler),
             (state, minimum) =>
             {
               var gotoPosition = state.Item1;

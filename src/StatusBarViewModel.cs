@@ -19,10 +19,10 @@ namespace AutosamplerControl
         public StatusBarViewModel()
         {
             Interface.Temperature
-                .ToPropertyEx(this, x => x.Temperature);
+                .ToPropertyEx(this, x => x.Temperature, scheduler: RxApp.MainThreadScheduler);
 
             Interface.FanSpeed
-                .ToPropertyEx(this, x => x.FanSpeed);
+                .ToPropertyEx(this, x => x.FanSpeed, scheduler: RxApp.MainThreadScheduler);
         }
     }
 }

@@ -77,7 +77,8 @@ namespace AutosamplerControl
             SetTypeCommand = ReactiveUI.ReactiveCommand.CreateFromTask<int, System.Reactive.Unit>(type =>
             {
                 return Interface.SetSyringeType(type).ContinueWith(_ => System.Reactive.Unit.Default);
-            }, Interface.SyringeType.FirstAsync().SelectMany(async type => await Interface.SetSyringeType(type)));
+            }, Interface.SyringeType.FirstAsync().SelectMany(async type => await Interface.SetSyringeType(type))
+                .ObserveOn(ReactiveUI.RxApp.MainThreadScheduler));
 
             MoveCommand = ReactiveUI.ReactiveCommand.CreateFromTask(() =>
             {
@@ -104,7 +105,7 @@ namespace AutosamplerControl
                     default:
                         throw new ArgumentOutOfRangeException(nameof(type));
                 }
-            }).ToPropertyEx(this, x => x.MaxPosition);
+            }).ToPropertyEx(this, x => x.MaxPosition, scheduler: ReactiveUI.RxApp.MainThreadScheduler);
 
             // Same type mapping as MaxPosition, giving the flow-rate limit for each syringe type.
             Interface.SyringeType.Select(type =>
@@ -120,7 +121,7 @@ namespace AutosamplerControl
                     default:
                         throw new ArgumentOutOfRangeException(nameof(type));
                 }
-            }).ToPropertyEx(this, x => x.MaxFlowRate);
+            }).ToPropertyEx(this, x => x.MaxFlowRate, scheduler: ReactiveUI.RxApp.MainThreadScheduler);
 
             // Negative readings are dropped so Position keeps its last valid value, and the
             // remainder keeps it below 10000; for example a reading of 10250 shows as 250.

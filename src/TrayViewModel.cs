@@ -131,7 +131,7 @@ namespace AutosamplerControl
 
                 // The first TrayType value is the current type, so it is skipped; only later type
                 // changes clear the chosen target.
-                Interface.TrayType.Skip(1).Subscribe(_ =>
+                Interface.TrayType.Skip(1).ObserveOn(RxApp.MainThreadScheduler).Subscribe(_ =>
                 {
                     GotoPosition = -1;
                 }).DisposeWith(disposer);

@@ -18,14 +18,15 @@ namespace AutosamplerControl
 
         public ValveViewModel()
         {
-            Interface.ValveType.ToPropertyEx(this, x => x.Type);
+            Interface.ValveType.ToPropertyEx(this, x => x.Type, scheduler: RxApp.MainThreadScheduler);
 
             SetTypeCommand =
                ReactiveCommand.CreateFromTask<int, Unit>(
                    async type => await Interface.SetValveType(type).ContinueWith(_ => Unit.Default),
                    Interface.ValveType
                             .FirstAsync()
-                            .SelectMany(async type => await Interface.SetValveType(type)));
+                            .SelectMany(async type => await Interface.SetValveType(type))
+                            .ObserveOn(RxApp.MainThreadScheduler));
 
             // Maps each valve type to its highest position; type 4 gives 0. A type outside 0 to 6
             // throws and ends this stream.
@@ -43,14 +44,14 @@ namespace AutosamplerControl
                                      _ => throw new ArgumentOutOfRangeException("type")
                                  })
 
-                     .ToPropertyEx(this, x => x.MaxPosition);
+                     .ToPropertyEx(this, x => x.MaxPosition, scheduler: RxApp.MainThreadScheduler);
 
             // Negative readings are dropped, so Position keeps its last value. Only the last four
             // digits are kept, e.g. 10003 becomes 3.
             Interface.ValvePosition
                      .Where(position => position >= 0)
                      .Select(position => position % 10000)
-                     .ToPropertyEx(this, x => x.Position);
+                     .ToPropertyEx(this, x => x.Position, scheduler: RxApp.MainThreadScheduler);
 
 
             // Every reported Position resets the target to it, so after each move GoCommand stays

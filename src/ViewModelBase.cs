@@ -16,7 +16,7 @@ namespace AutosamplerControl {
             Interface = (IAutosamplerInterface) Locator.Current.GetService(typeof(IAutosamplerInterface));
             // The ObservableAsProperty attribute backs Status, which follows the interface's
             // stream.
-            Interface.Status.ToPropertyEx(this, x => x.Status);
+            Interface.Status.ToPropertyEx(this, x => x.Status, scheduler: RxApp.MainThreadScheduler);
         }
 
         public ViewModelActivator Activator { get; }
