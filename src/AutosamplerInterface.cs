@@ -1,6 +1,7 @@
 using Nito.AsyncEx;
 using NLog;
 using System;
+using System.Globalization;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
@@ -10,8 +11,8 @@ namespace AutosamplerControl
 {
     internal class AutosamplerInterface : IAutosamplerInterface
     {
-        private int _syringeDrainRate = 1;
-        private int _syringeFillRate = 1;
+        private int _syringeDrainRate = -1;
+        private int _syringeFillRate = -1;
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         private readonly IObservable<double> _trayPosition;
         private readonly IObservable<int> _shakingStatus;
@@ -27,7 +28,7 @@ namespace AutosamplerControl
             Temperature = Observable.Merge(
                                         _interface.SerialData
                                                   .GetData<string>("I2")
-                                                  .Select(double.Parse)
+                                                  .Select(value => double.Parse(value, CultureInfo.InvariantCulture))
                                                   .Do(temperature => Logger.Trace("Temperature: {temperature}", temperature)),
                                         _interface.GetPoller<double>("I2", 500L))
                                     .Replay(1)
@@ -71,7 +72,7 @@ namespace AutosamplerControl
                                            _interface.QueryProperty("F1");
                                            return _interface.SerialData
                                                             .GetData<string>("F1")
-                                                            .Select(double.Parse);
+                                                            .Select(value => double.Parse(value, CultureInfo.InvariantCulture));
                                        })
                                        .Do(position => Logger.Trace("Needle position: {needlePosition}", position))
                                        .StartWith(6000.0)
@@ -85,7 +86,7 @@ namespace AutosamplerControl
                 _interface.QueryProperty("F3");
                 return await _interface.SerialData
                                        .GetData<string>("F3")
-                                       .Select(double.Parse)
+                                       .Select(value => double.Parse(value, CultureInfo.InvariantCulture))
                                        .FirstAsync();
             });
 
@@ -136,7 +137,7 @@ namespace AutosamplerControl
                                           _interface.QueryProperty("D1");
                                           return _interface.SerialData
                                                            .GetData<string>("D1")
-                                                           .Select(double.Parse);
+                                                           .Select(value => double.Parse(value, CultureInfo.InvariantCulture));
                                       })
                                       .Do(position => Logger.Trace("Tray position: {trayPosition}", position))
                                       .Publish()
@@ -215,9 +216,9 @@ namespace AutosamplerControl
             get => _syringeFillRate;
             set
             {
-                // The rate is written only when it changes. The local copy starts at 1, so setting
-                // 1 first sends nothing even if the device holds another rate. The field is
-                // updated after the write, so a throwing write leaves the old value.
+                // The rate is written only when it changes. The local copy starts at -1, which no
+                // rate takes, so the first rate set is always written. The field is updated after
+                // the write, so a throwing write leaves the old value.
                 if (value == _syringeFillRate)
                 {
                     return;
@@ -232,9 +233,9 @@ namespace AutosamplerControl
             get => _syringeDrainRate;
             set
             {
-                // The rate is written only when it changes. The local copy starts at 1, so setting
-                // 1 first sends nothing even if the device holds another rate. The field is
-                // updated after the write, so a throwing write leaves the old value.
+                // The rate is written only when it changes. The local copy starts at -1, which no
+                // rate takes, so the first rate set is always written. The field is updated after
+                // the write, so a throwing write leaves the old value.
                 if (value == _syringeDrainRate)
                 {
                     return;

@@ -71,8 +71,9 @@ namespace AutosamplerControl
           })
           .DisposeWith(disposer);
 
-        // Up maps to 50, Down to 0, Manual to the parsed box text, and every text change in the
-        // box also updates GotoPosition while Manual is in use.
+        // Up maps to 50, Down to 0, Manual to the parsed box text (text that does not parse keeps
+        // the target), and every text change in the box also updates GotoPosition while Manual is
+        // in use.
         Observable.Merge(
           Observable.FromEventPattern<RoutedEventHandler, RoutedEventArgs>(
               handler => this.UpPosition.Checked += handler,
@@ -85,7 +86,7 @@ namespace AutosamplerControl
           Observable.FromEventPattern<RoutedEventHandler, RoutedEventArgs>(
               handler => this.ManualPosition.Checked += handler,
               handler => this.ManualPosition.Checked -= handler)
-            .Select(_ => double.Parse(this.ManualPositionBox.ContentText)),
+            .Select(_ => double.TryParse(this.ManualPositionBox.ContentText, out var position) ? position : this.ViewModel.GotoPosition),
           this.ManualPositionBox.TextChanged(false, true))
           .Subscribe(needlePosition => this.ViewModel.GotoPosition = needlePosition)
           .DisposeWith(disposer);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
@@ -139,7 +140,7 @@ namespace AutosamplerControl
                 // Rounding happens on the loop thread at send time. For example, 1.005 becomes
                 // 1.01 and not the banker's 1.00.
                 value = Math.Round(value, 2, MidpointRounding.AwayFromZero);
-                _serialPort.WriteLine($">1 {name}/\"{value}\"");
+                _serialPort.WriteLine($">1 {name}/\"{value.ToString(CultureInfo.InvariantCulture)}\"");
                 Thread.Sleep(PollDelay);
             });
         }
@@ -207,12 +208,16 @@ namespace AutosamplerControl
         }
 
         /// <summary>
-        /// Disposing the port first makes any scheduled write still queued on the loop fail.
+        /// The port is closed on the write loop, after the writes still queued there, and the loop
+        /// then ends.
         /// </summary>
         public void Dispose()
         {
-            _serialPort?.Dispose();
-            _writeLoop?.Dispose();
+            _writeLoop?.Schedule(() =>
+            {
+                _serialPort?.Dispose();
+                _writeLoop.Dispose();
+            });
         }
     }
 }

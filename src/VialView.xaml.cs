@@ -134,9 +134,18 @@ namespace AutosamplerControl {
                          .DisposeWith(disposer);
 
                 // set local
+                // A vial being moved to turns purple, and back to white once the position leaves
+                // it for another vial.
                 ViewModel.WhenAnyValue(vm => vm.Position)
-                         .Where(position => position > 10000)
-                         .Subscribe(position => { vialDictionary[ToVialPosition(position % 10000)].Foreground = Brushes.Purple; })
+                         .SelectMany((position, count) => count == 0 ? Observable.Repeat(position, 2) : Observable.Return(position))
+                         .Buffer(2, 1)
+                         .Subscribe(
+                              positions => {
+                                  if (positions[0] > 10000 && positions[0] % 10000 != positions[1] % 10000)
+                                      vialDictionary[ToVialPosition(positions[0] % 10000)].Foreground = Brushes.White;
+                                  if (positions[1] > 10000)
+                                      vialDictionary[ToVialPosition(positions[1] % 10000)].Foreground = Brushes.Purple;
+                              })
                          .DisposeWith(disposer);
 
                 ViewModel.WhenAnyValue(vm => vm.Type).Subscribe(type => {

@@ -30,7 +30,9 @@ namespace AutosamplerControl.ControlExtensions
                 Observable.FromEventPattern<TextChangedEventHandler, TextChangedEventArgs>(
                         handler => innerBox.TextChanged += handler,
                         handler => innerBox.TextChanged -= handler)
-                    .Subscribe(pattern => slider.Value = box.ContentText != string.Empty ? double.Parse(box.ContentText) : slider.Minimum)
+                    .Subscribe(pattern => slider.Value = box.ContentText != string.Empty
+                        ? (double.TryParse(box.ContentText, out var typed) ? typed : slider.Value)
+                        : slider.Minimum)
                     .DisposeWith(compositeDisposable);
 
                 // Pushes the box's current value so both controls agree before any event fires.

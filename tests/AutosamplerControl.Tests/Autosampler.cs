@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Reflection;
@@ -50,6 +51,17 @@ namespace AutosamplerControl.Tests
         /// The last value the interface has seen.
         /// </summary>
         public static T Latest<T>(IObservable<T> values) => values.FirstAsync().Timeout(TimeSpan.FromSeconds(5)).Wait();
+
+        /// <summary>
+        /// Runs the steps as on a machine whose numbers use a decimal comma.
+        /// </summary>
+        public static async Task WithDecimalComma(Func<Task> steps)
+        {
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try { await steps(); }
+            finally { CultureInfo.DefaultThreadCurrentCulture = culture; }
+        }
 
         public static bool CanRun(ICommand command) => command.CanExecute(null);
 

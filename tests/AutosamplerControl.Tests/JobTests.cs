@@ -40,6 +40,10 @@ namespace AutosamplerControl.Tests
 
             Assert.Contains(AutosamplerStatus.Busy, seen);
             await Until(() => statusBar.Status == AutosamplerStatus.Ready, "Ready after the move");
+
+            // The device's decimal point is read as one on a machine with a decimal comma too.
+            await WithDecimalComma(async () =>
+                Assert.Equal(21.5, await Interface.Temperature.Skip(1).FirstAsync().Timeout(TimeSpan.FromSeconds(5))));
         }
 
         [Fact]
@@ -64,6 +68,14 @@ namespace AutosamplerControl.Tests
 
             needle.GotoPosition = 0.005;
             Assert.False(CanRun(needle.GoCommand));
+
+            // A manual height goes out and comes back with a decimal point under a decimal comma.
+            await WithDecimalComma(async () =>
+            {
+                needle.GotoPosition = 12.5;
+                await needle.GoCommand.Execute().Timeout(TimeSpan.FromSeconds(5));
+                Assert.Equal(12.5, needle.Position);
+            });
         }
 
         [Fact]
