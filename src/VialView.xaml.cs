@@ -86,8 +86,8 @@ namespace AutosamplerControl {
                                        pair.Value.Click -= handler;
                                })
                           .Select(pattern => vialDictionary[(Button) pattern.Sender] % 10000)
-                          .Where(gotoPositon => gotoPositon != ViewModel.Position)
-                          .Subscribe(gotoPositon => ViewModel.GotoPosition = gotoPositon)
+                          .Where(gotoPosition => gotoPosition != ViewModel.Position)
+                          .Subscribe(gotoPosition => ViewModel.GotoPosition = gotoPosition)
                           .DisposeWith(disposer);
 
                 // Set Globals

@@ -73,7 +73,7 @@ namespace AutosamplerControl.ControlExtensions
                 
                 var isParsable = double.TryParse(innerBox.Text, out var parsedWhenStarted);
                 
-                var x = Observable.FromEventPattern<TextChangedEventHandler, TextChangedEventArgs>(
+                var textUpdates = Observable.FromEventPattern<TextChangedEventHandler, TextChangedEventArgs>(
                         handler => innerBox.TextChanged += handler,
                         handler => innerBox.TextChanged -= handler)
                     .Scan(
@@ -82,7 +82,7 @@ namespace AutosamplerControl.ControlExtensions
                         double.TryParse(innerBox.Text, out var parsed) ? parsed : previous);
 
                 // With pushStart, subscribers get the seed at once, before any edit.
-                return pushStart ? x.StartWith(isParsable ? parsedWhenStarted : 0d) : x;
+                return pushStart ? textUpdates.StartWith(isParsable ? parsedWhenStarted : 0d) : textUpdates;
             }
         }
     }
