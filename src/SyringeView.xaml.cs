@@ -80,8 +80,7 @@ namespace AutosamplerControl
                         PositionSlider.Maximum = maxPosition;
                         // Gives 100 ticks across the range, for example 2000 gives a spacing of
                         // 20.
-                        var tickFrequency = maxPosition / 100.0;
-                        PositionSlider.TickFrequency = tickFrequency;
+                        PositionSlider.TickFrequency = maxPosition / 100.0;
                     })
                     .DisposeWith(disposer);
 
