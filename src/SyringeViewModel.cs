@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reactive;
 using System.Reactive.Linq;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
@@ -65,22 +66,22 @@ namespace AutosamplerControl
             get;
         }
 
-        public ReactiveUI.ReactiveCommand<int, System.Reactive.Unit> SetTypeCommand { get; }
+        public ReactiveCommand<int, Unit> SetTypeCommand { get; }
 
-        public ReactiveUI.ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> MoveCommand { get; }
+        public ReactiveCommand<Unit, Unit> MoveCommand { get; }
 
         public SyringeViewModel()
         {
             Interface.SyringeType.ToPropertyEx(this, x => x.Type,
-                scheduler: ReactiveUI.RxApp.MainThreadScheduler);
+                scheduler: RxApp.MainThreadScheduler);
 
-            SetTypeCommand = ReactiveUI.ReactiveCommand.CreateFromTask<int, System.Reactive.Unit>(type =>
+            SetTypeCommand = ReactiveCommand.CreateFromTask<int, Unit>(type =>
             {
-                return Interface.SetSyringeType(type).ContinueWith(_ => System.Reactive.Unit.Default);
+                return Interface.SetSyringeType(type).ContinueWith(_ => Unit.Default);
             }, Interface.SyringeType.FirstAsync().SelectMany(async type => await Interface.SetSyringeType(type))
-                .ObserveOn(ReactiveUI.RxApp.MainThreadScheduler));
+                .ObserveOn(RxApp.MainThreadScheduler));
 
-            MoveCommand = ReactiveUI.ReactiveCommand.CreateFromTask(() =>
+            MoveCommand = ReactiveCommand.CreateFromTask(() =>
             {
                 // The drain and fill rates are pushed to the interface before every move, so a
                 // move always runs with the rates shown at that moment.
@@ -105,7 +106,7 @@ namespace AutosamplerControl
                     default:
                         throw new ArgumentOutOfRangeException(nameof(type));
                 }
-            }).ToPropertyEx(this, x => x.MaxPosition, scheduler: ReactiveUI.RxApp.MainThreadScheduler);
+            }).ToPropertyEx(this, x => x.MaxPosition, scheduler: RxApp.MainThreadScheduler);
 
             // Same type mapping as MaxPosition, giving the flow-rate limit for each syringe type.
             Interface.SyringeType.Select(type =>
@@ -121,7 +122,7 @@ namespace AutosamplerControl
                     default:
                         throw new ArgumentOutOfRangeException(nameof(type));
                 }
-            }).ToPropertyEx(this, x => x.MaxFlowRate, scheduler: ReactiveUI.RxApp.MainThreadScheduler);
+            }).ToPropertyEx(this, x => x.MaxFlowRate, scheduler: RxApp.MainThreadScheduler);
 
             // Negative readings are dropped so Position keeps its last valid value, and the
             // remainder keeps it below 10000; for example a reading of 10250 shows as 250.
@@ -129,7 +130,7 @@ namespace AutosamplerControl
                 .Where(position => position >= 0)
                 .Select(syringePosition => syringePosition % 10000)
                 .ToPropertyEx(this, vm => vm.Position,
-                    scheduler: ReactiveUI.RxApp.MainThreadScheduler);
+                    scheduler: RxApp.MainThreadScheduler);
         }
     }
 }

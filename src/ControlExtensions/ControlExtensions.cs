@@ -15,7 +15,7 @@ namespace AutosamplerControl.ControlExtensions
         /// </summary>
         public static IDisposable BindSlider(this TAlex.WPF.Controls.NumericUpDown box, Slider slider, bool connectImmediately)
         {
-            void Connect(System.Reactive.Disposables.CompositeDisposable compositeDisposable)
+            void Connect(CompositeDisposable compositeDisposable)
             {
                 Observable.FromEventPattern<RoutedPropertyChangedEventHandler<double>, RoutedPropertyChangedEventArgs<double>>(
                         handler => slider.ValueChanged += handler,
@@ -39,7 +39,7 @@ namespace AutosamplerControl.ControlExtensions
                 slider.Value = (double) box.Value;
             }
 
-            var disposer = new System.Reactive.Disposables.CompositeDisposable();
+            var disposer = new CompositeDisposable();
 
             if (connectImmediately) Connect(disposer);
             else Observable.FromEventPattern<RoutedEventHandler, RoutedEventArgs>(
